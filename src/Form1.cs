@@ -537,9 +537,10 @@ namespace PodBot
 
 													this.progressBar.Value = 0;
 													this.progressBar.Minimum = 0;
-													// One step per 4096-byte chunk read below. The bar
-													// stops advancing once it reaches Maximum.
+													// One step per 4096-byte chunk read below, against
+													// the enclosure's length, so the bar fills with the file.
 													this.progressBar.Step = 4096;
+													this.progressBar.Maximum = (int)filelength;
 														
 													progressBar.Refresh();
 													this._txtProgressBar.Text = "Downloading " + localfilename;
