@@ -166,8 +166,9 @@ namespace PodBot.Tests
 				form.Controls["txtDays"].Text = "12";
 				Click(form, "_btnCancel");
 			});
-			Assert.Equal("/tmp/saved", ReadConfig().SelectSingleNode("/RSSBot/LocalPath").InnerText);
-			Assert.Equal("12", ReadConfig().SelectSingleNode("/RSSBot/PubDays").InnerText);
+			XmlDocument saved = ReadConfig();
+			Assert.Equal("/tmp/saved", saved.SelectSingleNode("/RSSBot/LocalPath").InnerText);
+			Assert.Equal("12", saved.SelectSingleNode("/RSSBot/PubDays").InnerText);
 
 			WithForm(form =>
 			{
