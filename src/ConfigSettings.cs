@@ -140,8 +140,8 @@ namespace PodBot
 
                 if (elem != null)
                 {
-                    // if it exists, add a FeedUrl attribute node to it
-                    elem.SetAttributeNode("FeedUrl", feedurl);
+                    // if it exists, set its FeedUrl attribute to the url
+                    elem.SetAttribute("FeedUrl", feedurl);
                 }
                 else
                 {

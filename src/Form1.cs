@@ -369,6 +369,8 @@ namespace PodBot
 			else
 			{
 				downloadThread = new System.Threading.Thread(new ThreadStart(this.downloadPodcasts));
+				// A background thread ends with the program, as when Exit is chosen from the tray.
+				downloadThread.IsBackground = true;
 				// Set before Start so a second click takes the stop branch.
 				downloadRunning = true;
 				EnableDisableControls(false);
@@ -383,19 +385,29 @@ namespace PodBot
 			System.IO.Stream stream = null;
 			System.IO.FileStream fs = null;
 			System.Net.WebResponse response = null;
+			System.Net.WebResponse enclos = null;
 
 			string enclosFilePath = null;
 			string localfilename = null;
 			// -1 is saved and read back as "no age limit".
 			int iNumOfDays = -1;
 			
-			if (this.chkPubDate.Checked == true && this.txtDays.Text.Length > 0)
+			// This thread reads and sets the form's controls only through Invoke, on the form's
+			// own thread.
+			this.Invoke((MethodInvoker)delegate
 			{
-				// MaxLength limits txtDays to two characters.
-				iNumOfDays = int.Parse(this.txtDays.Text.ToString());
-			}
-			// Settings are saved at the start of every run, before any feed is read.
-			ConfigSettings.WriteSettings(this._txtLocalFilePath.Text.ToString(), iNumOfDays);
+				if (this.chkPubDate.Checked == true && this.txtDays.Text.Length > 0)
+				{
+					// MaxLength limits txtDays to two characters. Text that is not a whole number,
+					// such as "5.", means no age limit.
+					if (int.TryParse(this.txtDays.Text.ToString(), out iNumOfDays) == false)
+					{
+						iNumOfDays = -1;
+					}
+				}
+				// Settings are saved at the start of every run, before any feed is read.
+				ConfigSettings.WriteSettings(this._txtLocalFilePath.Text.ToString(), iNumOfDays);
+			});
 
 			try
 			{
@@ -404,14 +416,14 @@ namespace PodBot
 					try
 					{
 						// Repaints the form between feeds.
-						this.Refresh();
+						this.Invoke(new MethodInvoker(this.Refresh));
 						// determine if the url is checked
 						if (node.Checked == true) 
 						{                               
 							string feedURL = node.Text.ToString();								
 
-							// determine if the url has http on it
-							if (feedURL.StartsWith("http://")==false)
+							// determine if the url has http or https on it
+							if (feedURL.StartsWith("http://")==false && feedURL.StartsWith("https://")==false)
 							{
 								feedURL = feedURL.Insert(0, "http://");
 							}
@@ -438,7 +450,7 @@ namespace PodBot
 										while (iterator2.MoveNext())
 										{
 											string nodeName = iterator2.Current.Name;	
-											this._txtProgressBar.Text = "Processing " + feedURL;
+											this.Invoke((MethodInvoker)delegate { this._txtProgressBar.Text = "Processing " + feedURL; });
 											Uri enclosUri = null;
 											string pubDate = null;
 											if (nodeName.ToLower() == "pubdate")
@@ -489,9 +501,12 @@ namespace PodBot
 												}
 
 												string length = iterator2.Current.GetAttribute("length", iterator2.Current.NamespaceURI);												
-												long filelength = Convert.ToInt32(length);
+												// A missing or unreadable length reads as 0.
+												long filelength;
+												long.TryParse(length, out filelength);
 												
-												enclosFilePath = enclosUri.AbsoluteUri;
+												// The path leaves out a query string.
+												enclosFilePath = enclosUri.AbsolutePath;
 
 												fs = null;																														
 
@@ -503,14 +518,17 @@ namespace PodBot
 
 												// An empty folder box makes files go to the root of
 												// C:.
-												if (this._txtLocalFilePath.Text.Length <= 0)
+												this.Invoke((MethodInvoker)delegate
 												{
-													localfilepath = "C:\\" + localfilename;
-												}
-												else
-												{
-													localfilepath = this._txtLocalFilePath.Text + "\\" + localfilename;
-												}
+													if (this._txtLocalFilePath.Text.Length <= 0)
+													{
+														localfilepath = "C:\\" + localfilename;
+													}
+													else
+													{
+														localfilepath = this._txtLocalFilePath.Text + "\\" + localfilename;
+													}
+												});
 
 												System.IO.FileInfo fileInfo = new System.IO.FileInfo(localfilepath);
 
@@ -527,7 +545,7 @@ namespace PodBot
 														((HttpWebRequest)enclosReq).UserAgent = "RssBot Enclosure";
 													}
 
-													WebResponse enclos              = enclosReq.GetResponse();
+													enclos                          = enclosReq.GetResponse();
 													System.IO.BinaryReader enclosBinaryReader    = new System.IO.BinaryReader(enclos.GetResponseStream());
 
 													fs = new System.IO.FileStream(localfilepath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write, System.IO.FileShare.None);
@@ -535,37 +553,45 @@ namespace PodBot
 																												
 													byte[] readBuffer = null;
 
-													this.progressBar.Value = 0;
-													this.progressBar.Minimum = 0;
-													// One step per 4096-byte chunk read below, against
-													// the enclosure's length, so the bar fills with the file.
-													this.progressBar.Step = 4096;
-													this.progressBar.Maximum = (int)filelength;
-														
-													progressBar.Refresh();
-													this._txtProgressBar.Text = "Downloading " + localfilename;
-													this._txtProgressBar.Refresh();
-													this._txtLocalFilePath.Refresh();
-													this._btnBrowse.Refresh();
-													this._btnCancel.Refresh();
-													this._btnProcess.Refresh();
-													this.lblLocalFilePath.Refresh();
-													this.lblProgressBar.Refresh();
-													this.notifyIcon1.Text = "Downloading from " + feedURL.ToString();
+													this.Invoke((MethodInvoker)delegate
+													{
+														this.progressBar.Value = 0;
+														this.progressBar.Minimum = 0;
+														// One step per 4096-byte chunk read below, against
+														// the enclosure's length, so the bar fills with the file.
+														this.progressBar.Step = 4096;
+														this.progressBar.Maximum = (int)Math.Min(filelength, int.MaxValue);
+															
+														progressBar.Refresh();
+														this._txtProgressBar.Text = "Downloading " + localfilename;
+														this._txtProgressBar.Refresh();
+														this._txtLocalFilePath.Refresh();
+														this._btnBrowse.Refresh();
+														this._btnCancel.Refresh();
+														this._btnProcess.Refresh();
+														this.lblLocalFilePath.Refresh();
+														this.lblProgressBar.Refresh();
+														this.notifyIcon1.Text = "Downloading from " + feedURL.ToString();
+													});
 
 													// ReadBytes returns an empty array at end of stream,
 													// which ends the loop.
 													while ( (readBuffer = enclosBinaryReader.ReadBytes(4096)) .Length > 0)
 													{
-														if (this.progressBar.Value < this.progressBar.Maximum)
-														{															
-															this.progressBar.PerformStep();																
-														}
+														this.Invoke((MethodInvoker)delegate
+														{
+															if (this.progressBar.Value < this.progressBar.Maximum)
+															{															
+																this.progressBar.PerformStep();																
+															}
+														});
 														bwFileWriter.Write(readBuffer);
 													}
 																										
 													bwFileWriter.Close();
 													enclosBinaryReader.Close();
+													// The file is whole: nothing is left to remove.
+													fs = null;
 												}															
 											}
 										}									
@@ -576,14 +602,22 @@ namespace PodBot
 					}
 					catch(Exception)
 					{
-						// keep going to the next url
+						// keep going to the next url; a file left half written by a stop or an
+						// error is removed, so that a later run fetches it again.
+						if (fs != null)
+						{
+							fs.Close();
+							File.Delete(localfilepath);
+						}
 					}
 					finally
 					{
-						// response, stream and fs are shared across feeds, so whatever the last
+						// response, enclos, stream and fs are shared across feeds, so whatever the last
 						// feed opened is closed here.
 						if (response != null)
 							response.Close();
+						if (enclos != null)
+							enclos.Close();
 						if (stream != null)
 							stream.Close();
 						if (fs != null)
@@ -591,12 +625,15 @@ namespace PodBot
 					}
 				}
 
-				_txtProgressBar.Text = "Download Completed!";
-				EnableDisableControls(true);
-				this.progressBar.Refresh();
-				this.notifyIcon1.Text = "RSSBot";
-				this.downloadRunning = false;
-				this._btnProcess.Text = "Download";
+				this.Invoke((MethodInvoker)delegate
+				{
+					_txtProgressBar.Text = "Download Completed!";
+					EnableDisableControls(true);
+					this.progressBar.Refresh();
+					this.notifyIcon1.Text = "RSSBot";
+					this.downloadRunning = false;
+					this._btnProcess.Text = "Download";
+				});
 			}
 			catch(ThreadAbortException)
 			{
@@ -609,7 +646,11 @@ namespace PodBot
 			
 			if (this.chkPubDate.Checked == true && this.txtDays.Text.Length > 0)
 			{
-				iNumOfDays = int.Parse(this.txtDays.Text.ToString());
+				// Text that is not a whole number, such as "5.", means no age limit.
+				if (int.TryParse(this.txtDays.Text.ToString(), out iNumOfDays) == false)
+				{
+					iNumOfDays = -1;
+				}
 			}
 			ConfigSettings.WriteSettings(this._txtLocalFilePath.Text.ToString(), iNumOfDays);
 
@@ -737,14 +778,14 @@ namespace PodBot
 				// determine if the local new feed is not empty
 				if (addFeed.localNewFeed.Length > 0)
 				{                    
+					if (addFeed.localNewFeed.StartsWith("http://"))
+					{
+						addFeed.localNewFeed = addFeed.localNewFeed.Replace("http://","");
+					}
+
 					// The duplicate check ignores case.
 					if (FeedFoundInList(addFeed.localNewFeed.ToString()) == false)
 					{                        
-						if (addFeed.localNewFeed.StartsWith("http://"))
-						{
-							addFeed.localNewFeed = addFeed.localNewFeed.Replace("http://","");
-						}
-
 						ConfigSettings.WriteSetting("FeedUrl", addFeed.localNewFeed.ToString());
 
 						_viewFeedUrls.Nodes.Add(addFeed.localNewFeed);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using PodBot;
 using Xunit;
 
@@ -34,10 +35,16 @@ namespace PodBot.Tests
 		}
 
 		[Fact]
-		public void WritingAFeedWithoutAFeedsSectionThrows()
+		public void WritingAFeedThrowsWithoutAFeedsSectionAndFillsAnAddElementForItsKey()
 		{
 			UseConfig("<RSSBot><LocalPath></LocalPath></RSSBot>");
 			Assert.Throws<InvalidOperationException>(() => ConfigSettings.WriteSetting("FeedUrl", "one.test/rss"));
+
+			UseConfig("<RSSBot><RSSFeeds><add key=\"FeedUrl\"/></RSSFeeds></RSSBot>");
+			ConfigSettings.WriteSetting("FeedUrl", "one.test/rss");
+			XmlDocument saved = new XmlDocument();
+			saved.Load(FormTests.ConfigPath);
+			Assert.Equal("one.test/rss", ((XmlElement)saved.SelectSingleNode("//add")).GetAttribute("FeedUrl"));
 		}
 	}
 }

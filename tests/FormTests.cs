@@ -61,6 +61,8 @@ namespace PodBot.Tests
 		static void WithForm(Action<Form1> test)
 		{
 			Exception error = null;
+			// The download thread must leave the form's controls to the form's own thread.
+			Control.CheckForIllegalCrossThreadCalls = true;
 			Thread ui = new Thread(() =>
 			{
 				try
@@ -78,7 +80,10 @@ namespace PodBot.Tests
 			});
 			ui.SetApartmentState(ApartmentState.STA);
 			ui.Start();
-			Assert.True(ui.Join(60000), "the form's thread did not finish");
+			bool finished = ui.Join(60000);
+			// Mono finalizes the tray icon on another thread at exit: the check ends with the form.
+			Control.CheckForIllegalCrossThreadCalls = false;
+			Assert.True(finished, "the form's thread did not finish");
 			if (error != null)
 				ExceptionDispatchInfo.Capture(error).Throw();
 		}
@@ -176,6 +181,15 @@ namespace PodBot.Tests
 				Click(form, "_btnCancel");
 			});
 			Assert.Equal("-1", ReadConfig().SelectSingleNode("/RSSBot/PubDays").InnerText);
+
+			// The key filter lets one '.' in; what is not a whole number means no age limit.
+			WithForm(form =>
+			{
+				((CheckBox)form.Controls["chkPubDate"]).Checked = true;
+				form.Controls["txtDays"].Text = "5.";
+				Click(form, "_btnCancel");
+			});
+			Assert.Equal("-1", ReadConfig().SelectSingleNode("/RSSBot/PubDays").InnerText);
 		}
 
 		[Fact]
@@ -231,16 +245,19 @@ namespace PodBot.Tests
 			File.WriteAllText(Path.Combine(folder, "kept.mp3"), "already here");
 			byte[] first = Enumerable.Range(0, 20000).Select(i => (byte)i).ToArray();
 			byte[] second = Enumerable.Range(0, 9000).Select(i => (byte)(i * 7)).ToArray();
+			byte[] query = Enumerable.Range(0, 5000).Select(i => (byte)(i * 3)).ToArray();
 
 			using (FeedServer server = new FeedServer())
 			{
-				Func<string, int, int, string> item = (file, daysOld, length) =>
+				Func<string, int, object, string> item = (file, daysOld, length) =>
 					"<item><title>" + file + "</title><pubDate>" + DateTime.UtcNow.AddDays(-daysOld).ToString("ddd, dd MMM yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)
 					+ " +0000</pubDate><enclosure url=\"" + server.Url + file + "\" length=\"" + length + "\" type=\"audio/mpeg\"/></item>";
 				server.Files["feed.xml"] = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>Test</title>"
-					+ item("kept.mp3", 1, 5) + item("first.mp3", 1, first.Length) + item("second.mp3", 2, second.Length)
+					+ item("kept.mp3", 1, 5) + item("query.mp3?id=1", 1, "") + item("long.mp3", 1, "3000000000") + item("first.mp3", 1, first.Length) + item("second.mp3", 2, second.Length)
 					+ item("old.mp3", 30, 5) + "</channel></rss>");
 				server.Files["kept.mp3"] = Encoding.UTF8.GetBytes("fresh");
+				server.Files["query.mp3"] = query;
+				server.Files["long.mp3"] = second;
 				server.Files["first.mp3"] = first;
 				server.Files["second.mp3"] = second;
 				server.Files["old.mp3"] = Encoding.UTF8.GetBytes("stale");
@@ -262,8 +279,47 @@ namespace PodBot.Tests
 			}
 			Assert.Equal(first, File.ReadAllBytes(Path.Combine(folder, "first.mp3")));
 			Assert.Equal(second, File.ReadAllBytes(Path.Combine(folder, "second.mp3")));
+			Assert.Equal(query, File.ReadAllBytes(Path.Combine(folder, "query.mp3")));
+			Assert.Equal(second, File.ReadAllBytes(Path.Combine(folder, "long.mp3")));
 			Assert.Equal("already here", File.ReadAllText(Path.Combine(folder, "kept.mp3")));
 			Assert.False(File.Exists(Path.Combine(folder, "old.mp3")));
+			Directory.Delete(folder, true);
+		}
+
+		[Fact]
+		public void StopRemovesTheFileItWasDownloading()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "podbot-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			string part = Path.Combine(folder, "part.mp3");
+			using (FeedServer server = new FeedServer())
+			{
+				server.Files["feed.xml"] = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><item><enclosure url=\""
+					+ server.Url + "part.mp3\" length=\"20000\" type=\"audio/mpeg\"/></item></channel></rss>");
+				server.Files["part.mp3"] = new byte[20000];
+				server.Held = "part.mp3";
+				WriteConfig(folder, -1, server.Url.Replace("http://", "") + "feed.xml");
+				WithForm(form =>
+				{
+					((TreeView)form.Controls["_viewFeedUrls"]).Nodes[0].Checked = true;
+					Click(form, "_btnProcess");
+					DateTime giveUp = DateTime.Now.AddSeconds(30);
+					while (!File.Exists(part) && DateTime.Now < giveUp)
+					{
+						Application.DoEvents();
+						Thread.Sleep(20);
+					}
+					Click(form, "_btnProcess");
+					Thread download = (Thread)Field(form, "downloadThread");
+					while (download.IsAlive && DateTime.Now < giveUp)
+					{
+						Application.DoEvents();
+						Thread.Sleep(20);
+					}
+					Assert.False(download.IsAlive);
+				});
+			}
+			Assert.False(File.Exists(part));
 			Directory.Delete(folder, true);
 		}
 
@@ -272,6 +328,9 @@ namespace PodBot.Tests
 		{
 			public readonly System.Collections.Generic.Dictionary<string, byte[]> Files = new System.Collections.Generic.Dictionary<string, byte[]>();
 			public readonly string Url;
+			// The file named Held sends its first half, then the rest once the server is disposed.
+			public string Held;
+			readonly ManualResetEvent disposed = new ManualResetEvent(false);
 			readonly HttpListener listener = new HttpListener();
 
 			public FeedServer()
@@ -293,8 +352,18 @@ namespace PodBot.Tests
 					{
 						HttpListenerContext context = listener.GetContext();
 						byte[] body;
-						if (Files.TryGetValue(context.Request.Url.AbsolutePath.TrimStart('/'), out body))
-							context.Response.OutputStream.Write(body, 0, body.Length);
+						string name = context.Request.Url.AbsolutePath.TrimStart('/');
+						if (Files.TryGetValue(name, out body))
+						{
+							int half = name == Held ? body.Length / 2 : 0;
+							if (half > 0)
+							{
+								context.Response.OutputStream.Write(body, 0, half);
+								context.Response.OutputStream.Flush();
+								disposed.WaitOne();
+							}
+							context.Response.OutputStream.Write(body, half, body.Length - half);
+						}
 						else
 							context.Response.StatusCode = 404;
 						context.Response.Close();
@@ -308,6 +377,7 @@ namespace PodBot.Tests
 
 			public void Dispose()
 			{
+				disposed.Set();
 				listener.Stop();
 			}
 		}
