@@ -578,7 +578,8 @@ namespace PodBot
 													// which ends the loop.
 													while ( (readBuffer = enclosBinaryReader.ReadBytes(4096)) .Length > 0)
 													{
-														this.Invoke((MethodInvoker)delegate
+														// BeginInvoke: the download does not wait for the bar.
+														this.BeginInvoke((MethodInvoker)delegate
 														{
 															if (this.progressBar.Value < this.progressBar.Maximum)
 															{															
