@@ -450,7 +450,7 @@ namespace PodBot
 										while (iterator2.MoveNext())
 										{
 											string nodeName = iterator2.Current.Name;	
-											this.Invoke((MethodInvoker)delegate { this._txtProgressBar.Text = "Processing " + feedURL; });
+											this.BeginInvoke((MethodInvoker)delegate { this._txtProgressBar.Text = "Processing " + feedURL; });
 											Uri enclosUri = null;
 											string pubDate = null;
 											if (nodeName.ToLower() == "pubdate")
