@@ -435,7 +435,7 @@ namespace PodBot
 
 								if (response != null)
 								{
-									stream = response.GetResponseStream();                                                                                                                                                      
+									stream = response.GetResponseStream();
 									XmlTextReader xtr = new XmlTextReader( stream );
 									// With no resolver, DTDs and external entities named in the
 									// feed are not fetched.
@@ -443,10 +443,14 @@ namespace PodBot
 
 									// Only RSS 2.0 items at /rss/channel/item are read; a feed
 									// with another root yields no items.
-									XPathDocument doc = new XPathDocument( xtr );                                                                                                                                                                                   XPathNavigator nav = doc.CreateNavigator();                                                                                                                                                                                     XPathNodeIterator iterator = nav.Select( "/rss/channel/item" );                                                                                                                                                                                 while ( iterator.MoveNext() )                                                                                                                                                                                                   {
+									XPathDocument doc = new XPathDocument( xtr );
+									XPathNavigator nav = doc.CreateNavigator();
+									XPathNodeIterator iterator = nav.Select( "/rss/channel/item" );
+									while ( iterator.MoveNext() )
+									{
 										// Picks up all element descendants of the item, not just
 										// its direct children.
-										XPathNodeIterator iterator2 = iterator.Current.SelectDescendants (XPathNodeType.Element,false);                                                                                                                                                                                                
+										XPathNodeIterator iterator2 = iterator.Current.SelectDescendants (XPathNodeType.Element,false);
 										while (iterator2.MoveNext())
 										{
 											string nodeName = iterator2.Current.Name;	
