@@ -41,7 +41,7 @@ namespace PodBot
             xelSetting = (XmlElement)xdoc.SelectSingleNode("/RSSBot/LocalPath");
             if (xelSetting != null)
             {			// found it so return it
-                localpath = xelSetting.InnerText.ToString();
+                localpath = xelSetting.InnerText;
             }
 
             xelSetting = (XmlElement)xdoc.SelectSingleNode("/RSSBot/PubDays");
@@ -50,7 +50,7 @@ namespace PodBot
                 // An empty PubDays element yields -1; non-numeric text makes Int32.Parse throw a
                 // FormatException.
                 pubdays = -1;
-                string days = xelSetting.InnerText.ToString();
+                string days = xelSetting.InnerText;
                 if (days.Length > 0)
                 {
                     pubdays = Int32.Parse(days);
@@ -73,7 +73,6 @@ namespace PodBot
 
             string xQuery = "//RSSFeeds/*";
             XmlNodeList nodeList = xdoc.SelectNodes(xQuery);
-            nodeList.Count.ToString();
             // The array is sized from the node count so that each child fills exactly one slot,
             // with i as the running index.
             SettingsInfo[] info = new SettingsInfo[nodeList.Count];
@@ -181,7 +180,7 @@ namespace PodBot
 
                 while(elemNext != null)
                 {
-                    if (string.Compare(elemNext.InnerText.ToString(), UrlToDelete) == 0)
+                    if (string.Compare(elemNext.InnerText, UrlToDelete) == 0)
                     {
                         elemNext.RemoveAll();
                         // The file is saved only when a match is found; an unknown address leaves

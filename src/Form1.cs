@@ -400,13 +400,13 @@ namespace PodBot
 				{
 					// MaxLength limits txtDays to two characters. Text that is not a whole number,
 					// such as "5.", means no age limit.
-					if (int.TryParse(this.txtDays.Text.ToString(), out iNumOfDays) == false)
+					if (int.TryParse(this.txtDays.Text, out iNumOfDays) == false)
 					{
 						iNumOfDays = -1;
 					}
 				}
 				// Settings are saved at the start of every run, before any feed is read.
-				ConfigSettings.WriteSettings(this._txtLocalFilePath.Text.ToString(), iNumOfDays);
+				ConfigSettings.WriteSettings(this._txtLocalFilePath.Text, iNumOfDays);
 			});
 
 			try
@@ -420,7 +420,7 @@ namespace PodBot
 						// determine if the url is checked
 						if (node.Checked == true) 
 						{                               
-							string feedURL = node.Text.ToString();								
+							string feedURL = node.Text;								
 
 							// determine if the url has http or https on it
 							if (feedURL.StartsWith("http://")==false && feedURL.StartsWith("https://")==false)
@@ -575,7 +575,7 @@ namespace PodBot
 														this._btnProcess.Refresh();
 														this.lblLocalFilePath.Refresh();
 														this.lblProgressBar.Refresh();
-														this.notifyIcon1.Text = "Downloading from " + feedURL.ToString();
+														this.notifyIcon1.Text = "Downloading from " + feedURL;
 													});
 
 													// ReadBytes returns an empty array at end of stream,
@@ -652,12 +652,12 @@ namespace PodBot
 			if (this.chkPubDate.Checked == true && this.txtDays.Text.Length > 0)
 			{
 				// Text that is not a whole number, such as "5.", means no age limit.
-				if (int.TryParse(this.txtDays.Text.ToString(), out iNumOfDays) == false)
+				if (int.TryParse(this.txtDays.Text, out iNumOfDays) == false)
 				{
 					iNumOfDays = -1;
 				}
 			}
-			ConfigSettings.WriteSettings(this._txtLocalFilePath.Text.ToString(), iNumOfDays);
+			ConfigSettings.WriteSettings(this._txtLocalFilePath.Text, iNumOfDays);
 
 			Application.Exit();	
 		}
@@ -789,9 +789,9 @@ namespace PodBot
 					}
 
 					// The duplicate check ignores case.
-					if (FeedFoundInList(addFeed.localNewFeed.ToString()) == false)
+					if (FeedFoundInList(addFeed.localNewFeed) == false)
 					{                        
-						ConfigSettings.WriteSetting("FeedUrl", addFeed.localNewFeed.ToString());
+						ConfigSettings.WriteSetting("FeedUrl", addFeed.localNewFeed);
 
 						_viewFeedUrls.Nodes.Add(addFeed.localNewFeed);
 					}
@@ -803,7 +803,7 @@ namespace PodBot
 		{
 			foreach (TreeNode treenode in this._viewFeedUrls.Nodes)
 			{
-				if (String.Compare(treenode.Text.ToString(), newfeed,true)==0)
+				if (String.Compare(treenode.Text, newfeed,true)==0)
 				{
 					return true;
 				}
@@ -814,7 +814,7 @@ namespace PodBot
 		private void btnDeleteFeed_Click(object sender, System.EventArgs e)
 		{
 			int inumofnodes = _viewFeedUrls.Nodes.Count;
-			TreeNode treenode = new TreeNode();
+			TreeNode treenode;
 
 			// Walks backwards so that removing a node does not shift the ones not yet visited.
 			for (int i=inumofnodes-1; i >= 0; i--)
@@ -823,7 +823,7 @@ namespace PodBot
 
 				if (treenode.Checked == true)
 				{                    
-					ConfigSettings.RemoveSetting(treenode.Text.ToString());
+					ConfigSettings.RemoveSetting(treenode.Text);
 					treenode.Remove();
 				}
 			}
