@@ -56,6 +56,16 @@ namespace PodBot.Tests
 			return typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 		}
 
+		// Runs the form's messages until done holds or giveUp passes.
+		static void PumpUntil(Func<bool> done, DateTime giveUp)
+		{
+			while (!done() && DateTime.Now < giveUp)
+			{
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+		}
+
 		// Each test gets a thread and a message queue of its own, as the program's Main has,
 		// so that a quit posted by Application.Exit ends no other test's dialog.
 		static void WithForm(Action<Form1> test)
@@ -268,11 +278,7 @@ namespace PodBot.Tests
 					((TreeView)form.Controls["_viewFeedUrls"]).Nodes[0].Checked = true;
 					Click(form, "_btnProcess");
 					DateTime giveUp = DateTime.Now.AddSeconds(30);
-					while (form.Controls["_btnProcess"].Text != "Download" && DateTime.Now < giveUp)
-					{
-						Application.DoEvents();
-						Thread.Sleep(20);
-					}
+					PumpUntil(() => form.Controls["_btnProcess"].Text == "Download", giveUp);
 					Assert.Equal("Download", form.Controls["_btnProcess"].Text);
 					Assert.Equal(second.Length, ((ProgressBar)form.Controls["progressBar"]).Maximum);
 				});
@@ -304,18 +310,10 @@ namespace PodBot.Tests
 					((TreeView)form.Controls["_viewFeedUrls"]).Nodes[0].Checked = true;
 					Click(form, "_btnProcess");
 					DateTime giveUp = DateTime.Now.AddSeconds(30);
-					while (!File.Exists(part) && DateTime.Now < giveUp)
-					{
-						Application.DoEvents();
-						Thread.Sleep(20);
-					}
+					PumpUntil(() => File.Exists(part), giveUp);
 					Click(form, "_btnProcess");
 					Thread download = (Thread)Field(form, "downloadThread");
-					while (download.IsAlive && DateTime.Now < giveUp)
-					{
-						Application.DoEvents();
-						Thread.Sleep(20);
-					}
+					PumpUntil(() => !download.IsAlive, giveUp);
 					Assert.False(download.IsAlive);
 				});
 			}
